@@ -27,10 +27,10 @@ namespace MongoWebOrders.Data
             var lineType = identificationInfo.Item1;
             var lineTypes = identificationInfo.Item2;
 
-            // Untyped documents whose LineType is neither ItemLine nor ItemFeeLine go to the base
-            // class map for MongoWebOrderLine.
+            // Untyped documents whose LineType is neither ItemLine, ItemFeeLine nor TextLine go to
+            // the base class map for MongoWebOrderLine.
             if (!isTypedObject && lineTypes != (int)LineType.ItemLine &&
-                lineTypes != (int)LineType.ItemFeeLine)
+                lineTypes != (int)LineType.ItemFeeLine && lineTypes != (int)LineType.TextLine)
                 return base.Deserialize(context, args);
             // The case labels must match the class names exactly. An unknown "_t" value falls
             // through to the LineType number.
@@ -77,7 +77,7 @@ namespace MongoWebOrders.Data
                             BsonClassMap.LookupClassMap(typeof(MongoWebTextLine)))
                         .DeserializeClass(context);
                 default:
-                    // Reached for untyped item and item fee lines, and for typed documents whose
+                    // Reached for untyped item, item fee and text lines, and for typed documents whose
                     // "_t" value has no case here.
                     return getLineFromLineType(context, lineTypes);
             }

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -21,69 +20,47 @@ namespace Stubs
         public List<Dictionary<string, object>> Lines = new List<Dictionary<string, object>>();
     }
 
-    public class NavStub : IDisposable
+    public class NavStub : LoopbackServer
     {
         private static readonly string[] updatingProcedures =
         {
             "Misadex_Web_SaleDoc_UpdateDelivery", "Misadex_Web_SaleDoc_UpdateTexts", "Misadex_Web_SaleDoc_UpdateTransaction",
             "Misadex_Web_SaleDoc_SetPayment", "Misadex_Web_SaleDoc_SetOrderNoFromMyWheels", "Misadex_Web_SaleDoc_CloseOrder"
         };
-        private readonly TcpListener _listener;
 
         /// <summary>
         /// The sale documents by their number. Lock it while the stand-in may be called.
         /// </summary>
         public Dictionary<string, NavDocument> Documents { get; } = new Dictionary<string, NavDocument>();
 
-        public NavStub(int port)
+        public NavStub(int port) : base(port)
         {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            _ = acceptAsync();
         }
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public void Dispose() => _listener.Stop();
-
-        private async Task acceptAsync()
+        protected override async Task serveAsync(NetworkStream stream)
         {
+            var header = new byte[8];
             while (true)
-                _ = serveAsync(await _listener.AcceptTcpClientAsync());
-        }
-
-        private async Task serveAsync(TcpClient client)
-        {
-            using (client)
             {
-                var stream = client.GetStream();
-                var header = new byte[8];
-                try
+                var message = new MemoryStream();
+                do
                 {
-                    while (true)
-                    {
-                        var message = new MemoryStream();
-                        do
-                        {
-                            await stream.ReadExactlyAsync(header);
-                            var packet = new byte[(header[2] << 8 | header[3]) - 8];
-                            await stream.ReadExactlyAsync(packet);
-                            message.Write(packet);
-                        } while ((header[1] & 1) == 0);
-                        var answer = header[0] switch
-                        {
-                            // PRELOGIN: VERSION, and ENCRYPTION 2 (not supported)
-                            0x12 => new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 0, 0, 0, 0, 2 },
-                            0x10 => login(),
-                            0x03 => rpc(message.ToArray()),
-                            _ => null
-                        };
-                        if (answer == null) return;
-                        var length = answer.Length + 8;
-                        await stream.WriteAsync(new byte[] { 4, 1, (byte)(length >> 8), (byte)length, 0, 0, 1, 0 }.Concat(answer).ToArray());
-                    }
-                }
-                catch (IOException) { }
+                    await stream.ReadExactlyAsync(header);
+                    var packet = new byte[(header[2] << 8 | header[3]) - 8];
+                    await stream.ReadExactlyAsync(packet);
+                    message.Write(packet);
+                } while ((header[1] & 1) == 0);
+                var answer = header[0] switch
+                {
+                    // PRELOGIN: VERSION, and ENCRYPTION 2 (not supported)
+                    0x12 => new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 0, 0, 0, 0, 2 },
+                    0x10 => login(),
+                    0x03 => rpc(message.ToArray()),
+                    _ => null
+                };
+                if (answer == null) return;
+                var length = answer.Length + 8;
+                await stream.WriteAsync(new byte[] { 4, 1, (byte)(length >> 8), (byte)length, 0, 0, 1, 0 }.Concat(answer).ToArray());
             }
         }
 

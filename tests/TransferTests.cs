@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using MongoDB.Driver;
@@ -28,7 +27,11 @@ public class TransferTests : IDisposable
 
     private MongoWebOrder stored(MongoWebOrder order) => _stored.Find(o => o.Id == order.Id).Single();
 
-    private bool untouched(MongoWebOrder order) => !stored(order).Transferring && stored(order).TransferredToNav == null;
+    private bool untouched(MongoWebOrder order)
+    {
+        var now = stored(order);
+        return !now.Transferring && now.TransferredToNav == null;
+    }
 
     private static void waitUntil(Func<bool> condition)
     {

@@ -64,9 +64,7 @@ namespace MongoWebOrders.Data
       _transfer.InsertOrder(order);
       order.Transferring = false;
       order.TransferredToNav = DateTime.UtcNow;
-      // DocumentNumber was set from the ERP DocID during the insert unless it already held a
-      // value, in which case that earlier value is stored here.
-      order.NavOrderNo = order.DocumentNumber;
+      // NavOrderNo was set from the ERP DocID during the insert; DocumentNumber keeps any earlier value.
       _mongo.Update(order);
     }
   }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using MongoDB.Driver;
 using MongoWebOrders.Data;
@@ -16,6 +17,8 @@ public class TransferTests : IDisposable
 
     public TransferTests()
     {
+        // The test stores orders before the service's first MongoWebOrderCollection registers the line serializer.
+        RuntimeHelpers.RunClassConstructor(typeof(MongoWebOrderCollection).TypeHandle);
         _stored = new MongoClient(mongoUrl).GetDatabase("weborders").GetCollection<MongoWebOrder>("WebOrders");
     }
 
@@ -92,7 +95,7 @@ public class TransferTests : IDisposable
         var fullBack = stored(full);
         var plainBack = stored(plain);
         Assert.Equal((false, fullDoc.DocID, 1, 9), (fullBack.Transferring, fullBack.NavOrderNo, fullBack.DocumentType, fullBack.Trail.Count));
-        Assert.Equal((false, "OLD-7", 1, 4), (plainBack.Transferring, plainBack.NavOrderNo, plainBack.DocumentType, plainBack.Trail.Count));
+        Assert.Equal((false, plainDoc.DocID, "OLD-7", 1, 4), (plainBack.Transferring, plainBack.NavOrderNo, plainBack.DocumentNumber, plainBack.DocumentType, plainBack.Trail.Count));
         Assert.Equal(new[] { 10000, 20000 }, fullBack.OrderLines.Select(l => l.LineNo));
         Assert.Equal(10000, fullBack.OrderLines[1].ParentLineNo);
         Assert.IsType<MongoWebTextLine>(plainBack.OrderLines.Single());

@@ -1,8 +1,6 @@
 using System;
-using MongoDB.Bson;
 using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
-using MongoDB.Bson.Serialization.Serializers;
 
 namespace MongoWebOrders.Data
 {
@@ -103,61 +101,61 @@ namespace MongoWebOrders.Data
                     new BsonClassMapSerializer<MongoWebFreightLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebFreightLine)))
                         .Serialize(context, args,
-                            (MongoWebFreightLine)(object)value);
+                            (MongoWebFreightLine)value);
                     break;
                 case "MongoWebFeeLine":
                     new BsonClassMapSerializer<MongoWebFeeLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebFeeLine)))
                         .Serialize(context, args,
-                            (MongoWebFeeLine)(object)value);
+                            (MongoWebFeeLine)value);
                     break;
                 case "MongoWebAccessoryLine":
                     new BsonClassMapSerializer<MongoWebAccessoryLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebAccessoryLine)))
                         .Serialize(context, args,
-                            (MongoWebAccessoryLine)(object)value);
+                            (MongoWebAccessoryLine)value);
                     break;
                 case "MongoWebItemLine":
                     new BsonClassMapSerializer<MongoWebItemLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebItemLine)))
                         .Serialize(context, args,
-                            (MongoWebItemLine)(object)value);
+                            (MongoWebItemLine)value);
                     break;
                 case "MongoWebRimItemLine":
                     new BsonClassMapSerializer<MongoWebRimItemLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebRimItemLine)))
                         .Serialize(context, args,
-                            (MongoWebRimItemLine)(object)value);
+                            (MongoWebRimItemLine)value);
                     break;
                 case "MongoWebTyreItemLine":
                     new BsonClassMapSerializer<MongoWebTyreItemLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebTyreItemLine)))
                         .Serialize(context, args,
-                            (MongoWebTyreItemLine)(object)value);
+                            (MongoWebTyreItemLine)value);
                     break;
                 case "MongoWebMountingItemLine":
                     new BsonClassMapSerializer<MongoWebMountingItemLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebMountingItemLine)))
                         .Serialize(context, args,
-                            (MongoWebMountingItemLine)(object)value);
+                            (MongoWebMountingItemLine)value);
                     break;
                 case "MongoWebItemFeeLine":
                     new BsonClassMapSerializer<MongoWebItemFeeLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebItemFeeLine)))
                         .Serialize(context, args,
-                            (MongoWebItemFeeLine)(object)value);
+                            (MongoWebItemFeeLine)value);
                     break;
                 case "MongoWebSetLine":
                     new BsonClassMapSerializer<MongoWebSetLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebSetLine)))
                         .Serialize(context, args,
-                            (MongoWebSetLine)(object)value);
+                            (MongoWebSetLine)value);
                     break;
                 case "MongoWebTextLine":
                     new BsonClassMapSerializer<MongoWebTextLine>(
                             BsonClassMap.LookupClassMap(typeof(MongoWebTextLine)))
                         .Serialize(context, args,
-                            (MongoWebTextLine)(object)value);
+                            (MongoWebTextLine)value);
                     break;
                 default:
                     // Any MongoWebOrderLine whose runtime type name is not listed here cannot be
@@ -222,8 +220,7 @@ namespace MongoWebOrders.Data
         {
             if (isTyped) context.Reader.ReadString("LineId");
             context.Reader.ReadInt32("LineNo");
-            var lineType = context.Reader.ReadInt32("LineType");
-            return lineType;
+            return context.Reader.ReadInt32("LineType");
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using Serilog;
 
 namespace MongoWebOrders.Data
 {

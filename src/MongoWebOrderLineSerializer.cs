@@ -22,17 +22,17 @@ namespace MongoWebOrders.Data
             var identificationInfo = getIdentificationInformation(context);
 
             var isTypedObject = !string.IsNullOrWhiteSpace(identificationInfo.Item1);
-            var lineType = identificationInfo.Item1;
-            var lineTypes = identificationInfo.Item2;
+            var discriminator = identificationInfo.Item1;
+            var lineType = identificationInfo.Item2;
 
             // Untyped documents whose LineType is neither ItemLine, ItemFeeLine nor TextLine go to
             // the base class map for MongoWebOrderLine.
-            if (!isTypedObject && lineTypes != (int)LineType.ItemLine &&
-                lineTypes != (int)LineType.ItemFeeLine && lineTypes != (int)LineType.TextLine)
+            if (!isTypedObject && lineType != (int)LineType.ItemLine &&
+                lineType != (int)LineType.ItemFeeLine && lineType != (int)LineType.TextLine)
                 return base.Deserialize(context, args);
             // The case labels must match the class names exactly. An unknown "_t" value falls
             // through to the LineType number.
-            switch (lineType)
+            switch (discriminator)
             {
                 case "MongoWebFreightLine":
                     return new BsonClassMapSerializer<MongoWebFreightLine>(
@@ -77,7 +77,7 @@ namespace MongoWebOrders.Data
                 default:
                     // Reached for untyped item, item fee and text lines, and for typed documents whose
                     // "_t" value has no case here.
-                    return getLineFromLineType(context, lineTypes);
+                    return getLineFromLineType(context, lineType);
             }
         }
 
@@ -176,15 +176,15 @@ namespace MongoWebOrders.Data
             // Reading the first name advances the reader. ReadString below then expects a string
             // value even when the field is not "_t".
             var isTyped = context.Reader.ReadName(Utf8NameDecoder.Instance) == "_t";
-            var lineType = context.Reader.ReadString();
+            var discriminator = context.Reader.ReadString();
             if (!isTyped)
-                lineType = null;
+                discriminator = null;
             // The reader is now after the first value. For typed documents LineId is still ahead
             // and getLineType skips it.
-            var lineTypes = getLineType(context, isTyped);
+            var lineType = getLineType(context, isTyped);
             // Must run before returning so every caller deserializes from the document start.
             context.Reader.ReturnToBookmark(bookmark);
-            return Tuple.Create(lineType, lineTypes);
+            return Tuple.Create(discriminator, lineType);
         }
 
         /// <summary>

@@ -61,9 +61,9 @@ namespace MongoWebOrders.Data {
         /// </summary>
         public void Stop() {
             Log.Debug("    Service " + _typeName + " stopping...");
-            // A due time and period of -1 ms disables the timer; a callback already running is not
+            // An infinite due time and period disable the timer; a callback already running is not
             // interrupted.
-            _timer.Change(TimeSpan.FromMilliseconds(-1), TimeSpan.FromMilliseconds(-1));
+            _timer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             Log.Information("    Service " + _typeName + " stopped");
         }
 
